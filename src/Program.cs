@@ -68,7 +68,7 @@ namespace DracalMetricsExporter
                 StartInfo = new ProcessStartInfo
                 {
                     FileName = PrometheusPath,
-                    WorkingDirectory = ".\\Prometheus\\",
+                    WorkingDirectory = Path.Combine(".", "Prometheus"),
                     RedirectStandardError = true,
                     UseShellExecute = false,
                 }
