@@ -7,7 +7,7 @@ namespace DracalMetricsExporter.Tests
     // The built exporter, started as a process with its own appsettings.json, on stubs/dracal-usb-get
     public class ExporterTests
     {
-        internal static readonly string Root = FindRoot();
+        private static readonly string Root = FindRoot();
         internal static readonly string Stub = Path.Combine(Root, "stubs", "dracal-usb-get");
 
         [Fact]
