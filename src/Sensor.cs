@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace DracalMetricsExporter
 {
@@ -33,7 +34,7 @@ namespace DracalMetricsExporter
         {
             var ch = Channels[channel];
             var name = ch.MeasureType.ToLower().Replace(" ", "_");
-            var metricName = $"dracal_{name}_{ch.ConvertedUnit}";
+            var metricName = Regex.Replace($"dracal_{name}_{ch.ConvertedUnit}", "[^a-zA-Z0-9_]", "_");
             try
             {
                 var parsedValue = double.Parse(value);

@@ -16,7 +16,8 @@ namespace DracalMetricsExporter.Tests
             var devices = WriteDevices(
                 "A1|VCP-PTH450-CAL|2.2|Channel 1|SHT31 Temperature|Temperature|C|21.5",
                 "A1|VCP-PTH450-CAL|2.2|Channel 2|MS5611 Pressure|Pressure|kPa|101.32",
-                "B2|VCP-RHT|1.0|Channel 0|Relative Humidity|Humidity|%|40.5");
+                "B2|VCP-RHT|1.0|Channel 0|Relative Humidity|Humidity|%|40.5",
+                "B2|VCP-RHT|1.0|Virtual Channel 1|Wind Strength|ll/s|m/s|3.2");
             var (exporter, url) = StartExporter(Path.GetTempPath(), false, devices);
             try
             {
@@ -25,6 +26,7 @@ namespace DracalMetricsExporter.Tests
                                 "dracal_temperature_Celcius{sensor=\"A1\", description=\"SHT31 Temperature\"} 21.5\n", metrics);
                 Assert.Contains("dracal_pressure_kPa{sensor=\"A1\", description=\"MS5611 Pressure\"} 101.32\n", metrics);
                 Assert.Contains("dracal_humidity_Percent{sensor=\"B2\", description=\"Relative Humidity\"} 40.5\n", metrics);
+                Assert.Contains("# TYPE dracal_ll_s_m_s gauge\ndracal_ll_s_m_s{sensor=\"B2\", description=\"Wind Strength\"} 3.2\n", metrics);
             }
             finally
             {
