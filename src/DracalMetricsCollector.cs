@@ -43,8 +43,7 @@ namespace DracalMetricsExporter
                     for (int i = 0; i < sensor.Channels.Length; i++)
                     {
                         var channelLine = await process.StandardOutput.ReadLineAsync() ?? throw new Exception("Missing info for channel.");
-                        var channel = Channel.FromString(channelLine);
-                        sensor.Channels[i] = channel;
+                        sensor.Channels[i] = Channel.FromString(channelLine);
                     }
                     _sensors.Add(sensor);
 
@@ -83,9 +82,7 @@ namespace DracalMetricsExporter
                 }
 
                 var components = line.Split(' ');
-                string unit = components[components.Length - 1];
-
-                sensor.Channels[i].Unit = unit;
+                sensor.Channels[i].Unit = components[components.Length - 1];
             }
 
             await process.WaitForExitAsync();
